@@ -1,0 +1,279 @@
+using Whl.Tool;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Linq;
+using System.Net.Sockets;
+using System.Runtime.Caching;
+using System.Windows.Forms;
+
+namespace QualaRix
+{
+    public partial class FormQualaRix : Form
+    {
+        /// <summary>
+        /// 点笔数据放置到picturebox 的委托类型
+        /// </summary>
+        /// <param name="serialNumber">序号（下标）</param>
+        /// <param name="pictureBox"></param>
+        /// <param name="pen"></param>
+        /// <param name="mac"></param>
+        /// <param name="buffer55"></param>
+        private delegate void PenDataToPictureBoxDelegate(int serialNumber, PictureBox pictureBox, Pen pen, string mac, byte[] buffer55);
+
+        /// <summary>
+        /// 设置指定值的text
+        /// </summary>
+        /// <param name="buffer"></param>
+        private async void SetTextSafePost(object buffer)
+        {
+            // Handles one received frame. Byte 2 selects the kind: pen strokes, a connection
+            // state, or a keypad press. Because this is async void, every exception must be caught
+            // in this method or it would escape with no caller to receive it.
+            try
+            {
+                AskInfo ask = default;
+                byte[] buf = (byte[])buffer;
+                if (buf[2] == PENDATA_TAG1 || buf[2] == PENDATA_TAG2)//笔数据
+                {
+                    // Pen frames carry the board address in bytes 3 to 6 and 55 bytes of stroke
+                    // data from offset 9. Connect and keypad frames carry the address one byte
+                    // later, in bytes 4 to 7.
+                    byte[] arrayPenData = buf.Skip(9).Take(55).ToArray();
+                    string mac = $"{buf[3]:X2}-{buf[4]:X2}-{buf[5]:X2}-{buf[6]:X2}";
+                    Pen pen = (Pen)hashtablePen[mac];
+                    PictureBox pictureBox = (PictureBox)hashtablePictureBox[mac];
+
+                    // Only boards registered in hashtablePen are drawn. Frames from other
+                    // addresses are dropped.
+                    if (pen == null) return;
+                    // The text after the first 'x' in the picture box name must be the board's
+                    // 1-based number. For example, a name ending "x3" gives index 2 into labels
+                    // and graphics.
+                    int indexLabelsArray = Convert.ToInt32(pictureBox.Name.Split('x')[1]) - 1;
+                    DrawInBitmap(indexLabelsArray, pictureBox, pen, mac, arrayPenData);
+
+                    // Any stroke data marks the board online, both on screen and with state 1 to
+                    // the server.
+                    labels[indexLabelsArray].ForeColor = Color.Blue;
+                    BindClassToAP.SetBanziStatAsync(mac, 1, RabbitMQ_Handle.LessonInfo.token);
+                }
+                else if (buf[2] == CLIENT_CONNECT_TAG)
+                {
+                    //上线状态数据
+                    string connectMac = $"{buf[4]:X2}-{buf[5]:X2}-{buf[6]:X2}-{buf[7]:X2}";
+                    Console.WriteLine(connectMac);
+                    if (!hashtablePen.ContainsKey(connectMac)) return;
+                    int serialNumber = Convert.ToInt32(((PictureBox)hashtablePictureBox[connectMac]).Name.Split('x')[1]);
+                    string stateName = "在线";
+                    byte isOnline = 1;
+                    // An OK tag keeps state 1, and an error tag gives state 2 with a red label.
+                    // Any other byte-8 value still reports state 1 and leaves the label colour as
+                    // it was.
+                    if (buf[8] == QualaRix.FormQualaRix.CLIENT_CONNECT_OK_TAG)
+                    {
+                        labels[serialNumber - 1].ForeColor = Color.Blue;
+                    }
+                    else if (buf[8] == QualaRix.FormQualaRix.CLIENT_CONNECT_ERROR_TAG)
+                    {
+                        stateName = "掉线";
+                        isOnline = 2;
+                        labels[serialNumber - 1].ForeColor = Color.Red;
+                    }
+                    LogHelpter.AddLog($"设备{connectMac}连接状态：{stateName} ");
+
+                    BindClassToAP.SetBanziStatAsync(connectMac, isOnline, RabbitMQ_Handle.LessonInfo.token);
+                    return;
+                }
+                else if (buf[2] != OFFLINE_PENDATA_TAG && (anKeyHeadArr.SequenceEqual(buf.Take(anKeyHeadArr.Length).ToArray()) || anKeyHeadArr2.SequenceEqual(buf.Take(anKeyHeadArr.Length).ToArray())))
+                {
+                    MyClass mc = new MyClass();
+                    byte temp = buf[8];
+
+                    mc.penDataFileName = $"{buf[4]:X2}-{buf[5]:X2}-{buf[6]:X2}-{buf[7]:X2}";
+                    if ((Pen)hashtablePen[mc.penDataFileName] == null) return;
+                    PictureBox pictureBox = (PictureBox)hashtablePictureBox[mc.penDataFileName];
+                    int indexLabelsArray = Convert.ToInt32(pictureBox.Name.Split('x')[1]) - 1;
+
+                    labels[indexLabelsArray].ForeColor = Color.Blue;
+                    BindClassToAP.SetBanziStatAsync(mc.penDataFileName, 1, RabbitMQ_Handle.LessonInfo.token);
+                    // An unmapped key code throws here. The frame is then only logged, after the
+                    // board was already marked online.
+                    string KeyValue = KeyCodeDict[temp];
+                    // Letters A to F are collected per board, and the display shows the distinct
+                    // ones. For example, pressing B, A, B shows " B,A".
+                    if ("A,B,C,D,E,F".Split(',').Contains(KeyValue))
+                    {
+                        if (!keyValuePairs.TryAdd(mc.penDataFileName, new List<string>() { KeyValue }))
+                        {
+                            keyValuePairs[mc.penDataFileName].Add(KeyValue);
+                        }
+                        var valueList = keyValuePairs[mc.penDataFileName].ToList().Distinct().ToList();
+                        LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, " " + string.Join(",", valueList));
+                    }
+                    // This cache entry holds the board's current question. Keys 9 and 10 set it
+                    // for 8 hours.
+                    string cacheKey = mc.penDataFileName + "qkz";
+                    if (MemoryCache.Default.Contains(cacheKey))
+                    {
+                        ask = (AskInfo)MemoryCache.Default.Get(cacheKey);
+                    }
+
+                    // teles_pra_id stays 0 when no question is cached or its id is not an unsigned
+                    // number.
+                    uint teles_pra_id = 0;
+                    if (!String.IsNullOrWhiteSpace(ask.question_id))
+                    {
+                        uint.TryParse(ask.question_id, out teles_pra_id);
+                    }
+
+                    // Key 1 submits, 2 clears, 9 selects the next question and 10 the previous
+                    // one. Other codes only mark the board online and collect letters.
+                    switch (temp)
+                    {
+                        case 1:
+                            Result<ImgView> imgResult = null;
+                            // Saving also clears the canvas. The next answer therefore starts
+                            // blank even if the upload or the submit fails afterwards.
+                            string savePath = GraphicHandle.BijiSaveImgJpg(graphics[indexLabelsArray], pictureBox, mc.penDataFileName);
+                            if (!String.IsNullOrWhiteSpace(savePath))
+                            {
+                                imgResult = await AnswerQuestion.UploadImgHandwritingAsync(savePath);
+                            }
+
+                            string keypad = string.Empty;
+                            if (keyValuePairs.ContainsKey(mc.penDataFileName) && keyValuePairs[mc.penDataFileName].Count > 0)
+                            {
+                                keypad = string.Join(",", keyValuePairs[mc.penDataFileName].Distinct());
+                            }
+
+                            // Nothing is sent when there are no letters and no uploaded image
+                            // address.
+                            if (String.IsNullOrWhiteSpace(keypad) && String.IsNullOrWhiteSpace(imgResult?.data?.address))
+                            {
+                                return;
+                            }
+
+                            var userInfo = RabbitMQ_Handle.userInfoViews.FirstOrDefault(d => d.banziMac == mc.penDataFileName);
+
+                            // Without a current problem view the submit is skipped silently. The
+                            // letters are kept, but the canvas is already cleared.
+                            if (RabbitMQ_Handle.problemView != null)
+                            {
+                                if (userInfo == null)
+                                {
+                                    LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, $"userMac=null,用户没数据");
+                                    return;
+                                }
+                                // The end-time check applies only to lesson ids without an "x". It
+                                // compares teaclaEndTime with the current Unix timestamp.
+                                if (RabbitMQ_Handle.LessonId.Contains("x") == false && RabbitMQ_Handle.LessonInfo.teaclaEndTime < DatetimeHandle.GetCurrentUnixStamp())
+                                {
+                                    LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, $"已过课程结束时间");
+                                    return;
+                                }
+
+                                AnswerInfo answerInfo = new AnswerInfo();
+                                answerInfo.Token = RabbitMQ_Handle.LessonInfo.token;
+                                answerInfo.mac = mc.penDataFileName;
+                                answerInfo.keypad = keypad;
+                                answerInfo.imgUrl = imgResult?.data?.address;
+                                answerInfo.tecla_id = RabbitMQ_Handle.LessonId;
+                                answerInfo.question_type = (uint)RabbitMQ_Handle.problemView.question_type;
+                                answerInfo.teles_pra_id = teles_pra_id;
+                                answerInfo.stuser_id = userInfo.stuser_id;
+                                answerInfo.gro_id = RabbitMQ_Handle.problemView.gro_id;
+                                answerInfo.AskContent = ask.question_title;
+
+                                var result = await AnswerQuestion.SubmitAnswer2Async(answerInfo);
+                                LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, result.msg + " " + keypad);
+                                // Letters are cleared only after a submit returns. If
+                                // SubmitAnswer2Async throws, they remain for the next submit.
+                                if (keyValuePairs.ContainsKey(mc.penDataFileName))
+                                {
+                                    List<string> list = keyValuePairs[mc.penDataFileName];
+                                    list?.Clear();
+                                }
+                            }
+                            break;
+                        // 清空画布。
+                        case 2:
+                            pictureBox.Image = null;
+                            lock (MacHandle.addressListPath)
+                            {
+                                graphics[indexLabelsArray].Clear(Color.White);
+                            }
+                            LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, "已清空画板");
+                            if (keyValuePairs.ContainsKey(mc.penDataFileName))
+                            {
+                                keyValuePairs[mc.penDataFileName].Clear();
+                            }
+                            break;
+                        case 3:
+                            break;
+                        case 4:
+                            break;
+                        case 5:
+                            break;
+                        case 6:
+                            break;
+                        case 8:
+                            break;
+                        case 9:
+                            // IndexOf gives -1 when the cached question is not in the list, so key
+                            // 9 then picks the first question. At the last question it stays put.
+                            if (RabbitMQ_Handle.problemList != null)
+                            {
+                                int idxNow = RabbitMQ_Handle.problemList.IndexOf(ask);
+                                if (idxNow == RabbitMQ_Handle.problemList.Count - 1)
+                                {
+                                    ask = ask;
+                                }
+                                else if (idxNow < RabbitMQ_Handle.problemList.Count - 1)
+                                {
+                                    ask = RabbitMQ_Handle.problemList[idxNow + 1];
+                                }
+                                // The question is re-cached even when unchanged, which restarts
+                                // its 8-hour expiry.
+                                MemoryCache.Default.Set(cacheKey, ask, DateTime.Now.AddHours(8));
+
+                                if (RabbitMQ_Handle.problemList != null && RabbitMQ_Handle.problemList.Count > 1)
+                                {
+                                    LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, "已切换题");
+                                }
+                            }
+                            break;
+                        case 10:
+                            if (RabbitMQ_Handle.problemList != null)
+                            {
+                                // At the first question, or when the cached one is not found, the
+                                // question is re-cached unchanged.
+                                int idxNow = RabbitMQ_Handle.problemList.IndexOf(ask);
+                                if (idxNow == 0)
+                                {
+                                    ask = ask;
+                                }
+                                else if (idxNow > 0)
+                                {
+                                    ask = RabbitMQ_Handle.problemList[idxNow - 1];
+                                }
+                                MemoryCache.Default.Set(cacheKey, ask, DateTime.Now.AddHours(8));
+
+                                if (RabbitMQ_Handle.problemList != null && RabbitMQ_Handle.problemList.Count > 1)
+                                {
+                                    LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, "已切换题");
+                                }
+                            }
+                            break;
+                    }
+                    ask = default;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogHelpter.AddLog($"出错：{ex.ToString()}", mark: "error===FormQualaRix.SetTextSafePost");
+            }
+        } //end of SetTextSafePost
+    }
+}

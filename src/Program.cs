@@ -1,0 +1,193 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using System.Diagnostics;
+using Whl.Tool;
+
+namespace QualaRix
+{
+    static class Program
+    {
+        private static HttpListener _listener;
+        private static Thread _serverThread;
+        private static readonly object _listenerLock = new object();
+        public static string classId = "";
+
+        [STAThread]
+        static void Main(string[] args)
+        {
+            LogHelpter.AddLog("main执行");
+            if (!GetOnlineConfig())
+            {
+                MessageBox.Show("没有获取到配置文件，程序退出", @"提示");
+                return;
+            }
+            string msg = string.Join(";", args);
+            LogHelpter.AddLog("main收到的浏览器js传递参数：" + msg);
+            if (CloseApp(msg))
+            {
+                return;
+            }
+
+            try
+            {
+                // 获取当前进程名称
+                string processName = Process.GetCurrentProcess().ProcessName;
+
+                // 检查是否已有相同名称的程序在运行
+                if (Process.GetProcessesByName(processName).Length > 1)
+                {
+                    MessageBox.Show("此程序已经在运行！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    Thread.Sleep(1000);
+                    Environment.Exit(1);
+                    return;
+                }
+                else
+                {
+                    Application.EnableVisualStyles();
+                    Application.SetCompatibleTextRenderingDefault(false);
+                }
+            }
+            catch (Exception e)
+            {
+                string error_msg = (e.InnerException ?? e).ToString();
+                LogHelpter.AddLog($@"错误，{error_msg} ", exceptionType: "Program_A1");
+            }
+
+            TaskScheduler.UnobservedTaskException += (o, exceptionEventArgs) =>
+            {
+                RecordExceptinoLog("1异常，" + exceptionEventArgs.Exception.ToString(), "UnobservedTaskException");
+                exceptionEventArgs.SetObserved();
+            };
+            Application.ThreadException += (o, threadExceptionEventArgs) =>
+            {
+                RecordExceptinoLog("UI线程，" + threadExceptionEventArgs.Exception.ToString(), "ThreadException");
+            };
+            Application.Run(new FormQualaRix());
+        }
+
+        private static void StartShutdownServer()
+        {
+            string url = "http://203.0.113.10:801/";
+            if (!url.EndsWith("/"))
+            {
+                url = url + "/";
+            }
+            _serverThread = new Thread(() =>
+            {
+                try
+                {
+                    lock (_listenerLock)
+                    {
+                        _listener = new HttpListener();
+                        _listener.Prefixes.Add(url);
+                        _listener.Start();
+                    }
+                    LogHelpter.AddLog("HTTP监听已启动，URL: " + url, exceptionType: "HTTP_Server");
+                    while (_listener.IsListening)
+                    {
+                        HttpListenerContext context = _listener.GetContext();
+                        if (context.Request.Url.AbsolutePath == "/shutdown")
+                        {
+                            LogHelpter.AddLog("收到关闭请求，准备退出", exceptionType: "HTTP_Server");
+                            context.Response.StatusCode = 200;
+                            context.Response.Close();
+                            Application.Exit();
+                            _listener.Stop();
+                        }
+                    }
+                }
+                catch (HttpListenerException ex)
+                {
+                    LogHelpter.AddLog("HTTP监听异常: " + ex.Message, "error", "HTTP_Server");
+                }
+                catch (Exception ex)
+                {
+                    LogHelpter.AddLog("未知异常: " + ex.Message, "error", "HTTP_Server");
+                }
+                finally
+                {
+                    lock (_listenerLock)
+                    {
+                        _listener?.Close();
+                    }
+                    LogHelpter.AddLog("HTTP监听已停止", exceptionType: "HTTP_Server");
+                }
+            });
+            _serverThread.IsBackground = true;
+            _serverThread.Start();
+        }
+
+        private static bool CloseApp(string msg)
+        {
+            if (!string.IsNullOrWhiteSpace(msg) && msg.StartsWith("elrazoapserver://close"))
+            {
+                LogHelpter.AddLog("参数为 'close'，准备退出所有进程");
+                foreach (Process process in Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName))
+                {
+                    if (process.Id != Process.GetCurrentProcess().Id)
+                    {
+                        try
+                        {
+                            process.Kill();
+                            LogHelpter.AddLog($"成功终止进程 {process.ProcessName} (ID: {process.Id})");
+                        }
+                        catch (Exception ex)
+                        {
+                            LogHelpter.AddLog($"无法终止进程 {process.ProcessName} (ID: {process.Id})，错误: {ex.Message}");
+                        }
+                    }
+                }
+                Application.Exit();
+                return true;
+            }
+            return false;
+        }
+
+        public static void RecordExceptinoLog(string msg, string exceptionType)
+        {
+            LogHelpter.AddLog($@"错误，{msg} ", exceptionType: exceptionType);
+            MessageBox.Show("错误，" + msg + " ", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        /// <summary>
+        /// 读取配置文件中的值
+        /// </summary>
+        private static bool GetOnlineConfig()
+        {
+            string file_online_config = "winform_online_config.ini";
+            string online_config_path = Path.Combine(AppContext.BaseDirectory, file_online_config);
+            if (File.Exists(online_config_path) && file_online_config.Contains("winform_online_config_test"))
+            {
+                return true;
+            }
+            try
+            {
+                string url = MyConfigReader.GetConfigValue("url_config");
+
+                HttpClientHandler handler = new HttpClientHandler();
+
+                HttpClient httpClient = new HttpClient(handler);
+                httpClient.Timeout = TimeSpan.FromSeconds(20);
+                // 异步下载配置内容
+                Task<string> downloadTask = httpClient.GetStringAsync(url);
+                downloadTask.Wait(); // 等待异步任务完成
+
+                string configContent = downloadTask.Result; // 获取下载的配置内容
+
+                // 将配置内容写入本地文件
+                File.WriteAllText(online_config_path, configContent); // 覆盖写入
+                return true;
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show(@$"读取在线配置文件异常,{file_online_config},{e.Message}", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            return false;
+        }
+    }
+}
