@@ -67,12 +67,13 @@ namespace QualaRix
             {
                 RecordExceptinoLog("UI线程，" + threadExceptionEventArgs.Exception.ToString(), "ThreadException");
             };
+            StartShutdownServer();
             Application.Run(new FormQualaRix());
         }
 
         private static void StartShutdownServer()
         {
-            string url = "http://203.0.113.10:801/";
+            string url = MyConfigReader.GetConfigValue("url_shutdown");
             if (!url.EndsWith("/"))
             {
                 url = url + "/";

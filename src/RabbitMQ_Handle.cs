@@ -120,6 +120,7 @@ namespace QualaRix
                 CancelConsumer(channel3, ref consumer3, RemovePad_Received);  // 取消订阅
                 CancelConsumer(channel4, ref consumer4, Shutdown_Received);  // 取消订阅
             };
+            _formQualaRix.CloseConnectMq += CloseAllConnections;
             #endregion
         }
 
@@ -656,9 +657,10 @@ namespace QualaRix
                 // ignored.
                 if (message == "shutdown")
                 {
-                    // Invoke runs the close synchronously on the UI thread, which also raises
-                    // CloseConnectMq.
-                    winQualaRix.Invoke(new MethodInvoker(() =>
+                    // BeginInvoke runs the close on the UI thread, which also raises
+                    // CloseConnectMq; this consumer must not wait for it, or closing its own
+                    // connection would wait for this handler.
+                    winQualaRix.BeginInvoke(new MethodInvoker(() =>
                     {
                         try
                         {
