@@ -143,7 +143,7 @@ namespace QualaRix
 
         private void ReadHidData()
         {
-            while (true)
+            while (!IsDisposed)
             {
                 byte[] buffer = new byte[64];
                 if (GetHIDData(buffer) == 1)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 
 namespace Whl.Tool
 {
@@ -15,7 +16,12 @@ namespace Whl.Tool
             string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{mark}][{exceptionType}] {msg}{Environment.NewLine}";
             lock (logLock)
             {
-                File.AppendAllText(Path.Combine(AppContext.BaseDirectory, $"log_{DateTime.Now:yyyyMMdd}.txt"), line);
+                // 别的进程（或读日志的人）同时打开时也能写
+                using (FileStream stream = new FileStream(Path.Combine(AppContext.BaseDirectory, $"log_{DateTime.Now:yyyyMMdd}.txt"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes(line);
+                    stream.Write(bytes, 0, bytes.Length);
+                }
             }
         }
     }
