@@ -96,7 +96,6 @@ namespace QualaRix
         /// </summary>
         public string deviceId;
         public event EventHandler CloseConnectMq;
-        private RabbitMQ_Handle rabbitMQ_Handle;
         private SynchronizationContext syncContext;
 
         public FormQualaRix()
@@ -126,7 +125,7 @@ namespace QualaRix
                 deviceId = GetLocalMac();
                 try
                 {
-                    rabbitMQ_Handle = new RabbitMQ_Handle(this);
+                    new RabbitMQ_Handle(this);
                 }
                 catch (Exception ex)
                 {
