@@ -5,17 +5,7 @@ namespace QualaRix
 {
     partial class FormQualaRix
     {
-        private System.ComponentModel.IContainer components = null;
         private Label labelDongle;
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && (components != null))
-            {
-                components.Dispose();
-            }
-            base.Dispose(disposing);
-        }
 
         private void InitializeComponent()
         {

@@ -7,7 +7,6 @@ python3 server.py [--port 8090] [--data data.json] [--out DIR]
   GET  /api/banzi_list?token=…              data.json 里这个 token 的课的手写板
   POST /api/banzi_stat                      记下手写板状态 {mac, state, token}
   POST /api/upload_img                      multipart 的 file 存到 DIR/uploads/，回图片地址
-  GET  /uploads/<名字>                      取回上传的图片
   POST /api/submit_answer                   记下答案，msg 里回这个学生这道题的第几次提交
 收到的都追加到 DIR/records.jsonl（一行一个 JSON）。
 """
@@ -57,11 +56,6 @@ class Handler(BaseHTTPRequestHandler):
             if found is None:
                 return self.reply(200, {"code": 1, "msg": "token不对", "data": None})
             return self.reply(200, {"code": 0, "msg": "ok", "data": found["pads"]})
-        if url.path.startswith("/uploads/"):
-            path = os.path.join(self.server.out, "uploads", os.path.basename(url.path))
-            if os.path.isfile(path):
-                with open(path, "rb") as f:
-                    return self.reply(200, f.read(), "image/jpeg")
         self.reply(404, {"code": 404, "msg": "not found", "data": None})
 
     def do_POST(self):
