@@ -57,6 +57,9 @@ namespace QualaRix
         private EventingBasicConsumer consumer4;
 
         private const ushort mQ_qps = 4;
+
+        // 课程消息一条一条处理：处理中要等手写板列表，这时下一条不能改掉 LessonInfo
+        private static readonly System.Threading.SemaphoreSlim lessonLock = new System.Threading.SemaphoreSlim(1, 1);
         #endregion
         
         public RabbitMQ_Handle(FormQualaRix _formQualaRix)
@@ -288,16 +291,16 @@ namespace QualaRix
                     foreach (var item in macs)
                     {
                         macList.Remove(item);
-                        var label = FormQualaRix.labels.Where(g => g.Text == item).FirstOrDefault();
-                        if (label != null)
+                        // Labels are looked up and coloured on the UI thread, because this
+                        // handler runs on the client's consumer thread.
+                        winQualaRix.BeginInvoke(new Action(() =>
                         {
-                            // Label colours are changed on the UI thread, because this handler
-                            // runs on the client's consumer thread.
-                            winQualaRix.BeginInvoke(new Action(() =>
+                            var label = FormQualaRix.labels.Where(g => g.Text == item).FirstOrDefault();
+                            if (label != null)
                             {
                                 label.ForeColor = Color.Red;
-                            }));
-                        }
+                            }
+                        }));
                     }
 
                     if (macList != null && macList.Count > 0)
@@ -354,10 +357,6 @@ namespace QualaRix
                 LogHelpter.AddLog("题目，MQ消息json不对，默认消费掉，MQ已确认ack", "RabbitMQ", "error===" + MQ_problem);
                 return;
             }
-            RabbitMQ_Handle.problemView = problemView;
-            // The old list is cleared before any checks, so even an expired or foreign message
-            // empties the current questions.
-            problemList?.Clear();
             // 如果课已经结束,默认消费掉
             if (!problemView.tecla_id.Contains("x") && (long)problemView.teacla_end_time < DatetimeHandle.GetCurrentUnixStamp())
             {
@@ -379,8 +378,20 @@ namespace QualaRix
 
 
 
+            // 没有AP标识或没有题目的消息不属于任何工作站，默认消费掉
+            if (string.IsNullOrWhiteSpace(problemView.apmac) || problemView.question_ids == null || problemView.question_ids.Count == 0)
+            {
+                channel.BasicAck(e.DeliveryTag, false);
+                LogHelpter.AddLog("题目数据，没有AP标识或题目，默认消费掉，MQ已确认ack", "RabbitMQ", MQ_problem);
+                return;
+            }
+
             if (!string.IsNullOrWhiteSpace(winQualaRix.deviceId) && !string.IsNullOrWhiteSpace(problemView.apmac) && problemView.question_ids.Count > 0 && !string.IsNullOrWhiteSpace(problemView.apmac) && problemView.apmac.Equals(winQualaRix.deviceId))
             {
+                // The current questions are replaced only by a set this station takes, so an
+                // expired or foreign message leaves them as they are.
+                RabbitMQ_Handle.problemView = problemView;
+                problemList?.Clear();
                 problemList = problemView.question_ids;
 
                 ProblemJsonFile fileHandle = new ProblemJsonFile();
@@ -400,15 +411,13 @@ namespace QualaRix
                         MemoryCache.Default.Set(item + byaoshi, vv, DateTime.Now.AddHours(8));
                         LED_ShowMsgHandler.ShowMsgJianNew(item, vv.question_title);
                     }
-
-                    // Ack happens only when at least one pad is bound; with no pads the message
-                    // falls through to the checks below and is requeued.
-                    channel.BasicAck(e.DeliveryTag, false);
-                    LogHelpter.AddLog("题目数据，已确认", "RabbitMQ", MQ_problem);
-                    return;
                 }
 
-
+                // Acked with or without bound pads: the set is kept and saved, and a later lesson
+                // of the same id shows it on the pads it binds.
+                channel.BasicAck(e.DeliveryTag, false);
+                LogHelpter.AddLog("题目数据，已确认", "RabbitMQ", MQ_problem);
+                return;
             }
 
             if (problemView != null && !problemView.apmac.Equals(winQualaRix.deviceId))
@@ -427,8 +436,8 @@ namespace QualaRix
 
             }
 
-            // Nack with requeue: a matching station with no bound pads, or with empty
-            // question_ids, gets this message again.
+            // Nack with requeue: a station whose deviceId is not known yet gets this message
+            // again.
             channel.BasicNack(e.DeliveryTag, false, true);
             LogHelpter.AddLog("题目数据，MQ不确认，重新排队", "RabbitMQ", MQ_problem);
         }
@@ -467,6 +476,14 @@ namespace QualaRix
                 return;
             }
 
+            // 没有AP标识的课程不属于任何工作站，默认消费掉
+            if (string.IsNullOrWhiteSpace(lessonView.apmac))
+            {
+                channel.BasicAck(e.DeliveryTag, false);
+                LogHelpter.AddLog("课程，没有AP标识，默认消费掉，MQ已确认ack", "RabbitMQ", MQ_lessons);
+                return;
+            }
+
             if (!string.IsNullOrWhiteSpace(lessonView.apmac) && !winQualaRix.deviceId.Equals(lessonView.apmac))
             {
                 channel.BasicReject(e.DeliveryTag, true);
@@ -498,21 +515,28 @@ namespace QualaRix
             }
 
 
-            LessonInfo = lessonView;
-            SetLessonId();
-            winQualaRix.InitDongle();
-            await GetMacList();
-            // An empty apmac passes the check above but throws here, leaving the message unacked.
-            if (LessonInfo.apmac.Equals(winQualaRix.deviceId))
+            await lessonLock.WaitAsync();
+            try
             {
-                channel.BasicAck(e.DeliveryTag, false);
-                LogHelpter.AddLog("课程，MQ已确认ack", "RabbitMQ", MQ_lessons);
-            }
-            else
-            {
-                channel.BasicReject(e.DeliveryTag, true);
-                LogHelpter.AddLog("课程，MQ拒绝消息，AP标识不一致", "RabbitMQ", MQ_lessons);
+                LessonInfo = lessonView;
+                SetLessonId();
+                winQualaRix.InitDongle();
+                await GetMacList();
+                if (LessonInfo.apmac.Equals(winQualaRix.deviceId))
+                {
+                    channel.BasicAck(e.DeliveryTag, false);
+                    LogHelpter.AddLog("课程，MQ已确认ack", "RabbitMQ", MQ_lessons);
+                }
+                else
+                {
+                    channel.BasicReject(e.DeliveryTag, true);
+                    LogHelpter.AddLog("课程，MQ拒绝消息，AP标识不一致", "RabbitMQ", MQ_lessons);
 
+                }
+            }
+            finally
+            {
+                lessonLock.Release();
             }
 
 
@@ -636,8 +660,8 @@ namespace QualaRix
             handlerLessonClass.ServerCertificateCustomValidationCallback = (request, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
 
             var urlLessonClass = MyConfigReaderOnline.GetConfigValue("url_get_current_class") + $"?apmac={winQualaRix.deviceId}";
-            var httpClientLessonClass = new HttpClient(handlerLessonClass);
-            var responseLessonClass = await httpClientLessonClass.GetAsync(urlLessonClass);
+            using var httpClientLessonClass = new HttpClient(handlerLessonClass);
+            using var responseLessonClass = await httpClientLessonClass.GetAsync(urlLessonClass);
             var contentLessonClass = await responseLessonClass.Content.ReadAsStringAsync();
 
             // The current-class response is only logged; nothing from it is parsed or stored.

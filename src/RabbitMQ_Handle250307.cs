@@ -45,6 +45,8 @@ namespace QualaRix
         /// messages per channel before the broker pauses delivery.
         /// </summary>
         const ushort mQ_qps = 4;
+        // 课程消息一条一条处理：处理中要等手写板列表，这时下一条不能改掉 LessonInfo
+        static readonly System.Threading.SemaphoreSlim lessonLock = new System.Threading.SemaphoreSlim(1, 1);
 
         public RabbitMQ_Handle250307(FormQualaRix _formQualaRix)
         {
@@ -74,12 +76,12 @@ namespace QualaRix
             channel.QueueDeclare(MQ_lessons, true, false, false, null);
             channel.BasicQos(0, mQ_qps, false);
             var consumer = new EventingBasicConsumer(channel);
+            // The handler is attached before BasicConsume, so no message reaches a consumer
+            // without one.
+            consumer.Received += Lesson_Received;
             // Manual ack (autoAck false). Every path in the handler must ack, reject or nack, or
             // the message stays unacknowledged and uses up one of the 4 prefetch slots.
             channel.BasicConsume(MQ_lessons, false, consumer);
-            // The handler is attached after BasicConsume, so a message delivered in between would
-            // reach a consumer with no handler and never be acked.
-            consumer.Received += Lesson_Received;
 
             //初始化题目
             IConnection connectionProblem = factory.CreateConnection();
@@ -87,8 +89,8 @@ namespace QualaRix
             modelProblem.QueueDeclare(queue: MQ_problem, durable: true, exclusive: false, autoDelete: false, arguments: null);
             modelProblem.BasicQos(0, mQ_qps, false);
             var consumerProblem = new EventingBasicConsumer(modelProblem);
-            modelProblem.BasicConsume(MQ_problem, false, consumerProblem);
             consumerProblem.Received += Problem_Received;
+            modelProblem.BasicConsume(MQ_problem, false, consumerProblem);
 
             //移除手写板
             IConnection connectionRemove = factory.CreateConnection();
@@ -96,8 +98,8 @@ namespace QualaRix
             channelRemove.QueueDeclare(queue: MQ_remove_hand_pad, durable: true, exclusive: false, autoDelete: false, arguments: null);
             channelRemove.BasicQos(0, mQ_qps, false);
             var consumerRemove = new EventingBasicConsumer(channelRemove);
-            channelRemove.BasicConsume(MQ_remove_hand_pad, false, consumerRemove);
             consumerRemove.Received += RemovePad_Received;
+            channelRemove.BasicConsume(MQ_remove_hand_pad, false, consumerRemove);
 
 
             LogHelpter.AddLog("MQ_地址:" + mqInfo.MQ_server + ":" + mqInfo.MQ_port, null, "rabbitMQ");
@@ -212,16 +214,16 @@ namespace QualaRix
                 foreach (var item in arrMac)//mac
                 {
                     haveMacList.Remove(item);
-                    // A lookup on the form's shared labels collection, run from the consumer
-                    // thread. Only the colour change is marshalled to the UI thread.
-                    Label lblDevice = labels.Where(g => g.Text == item).FirstOrDefault();
-                    if (lblDevice != null)
+                    // The lookup on the form's shared labels and the colour change both run on
+                    // the UI thread.
+                    winQualaRix.BeginInvoke(new Action(() =>
                     {
-                        winQualaRix.BeginInvoke(new Action(() =>
+                        Label lblDevice = labels.Where(g => g.Text == item).FirstOrDefault();
+                        if (lblDevice != null)
                         {
                             lblDevice.ForeColor = Color.Red;
-                        }));
-                    }
+                        }
+                    }));
                 }
 
                 if (haveMacList != null && haveMacList.Count > 0)
@@ -275,10 +277,6 @@ namespace QualaRix
                 LogHelpter.AddLog($"题目，MQ消息json不对，默认消费掉，MQ已确认ack", "RabbitMQ", $"error==={MQ_problem}");
                 return;
             }
-            // The shared question state is overwritten and cleared before any check, so even an
-            // expired or foreign message replaces the cached question view.
-            problemView = info;
-            problemList?.Clear();
             // Expiry check: once teacla_end_time, a Unix time in seconds, is before now, the
             // message is acked and dropped. Ids with and without "x" are treated the same way
             // here.
@@ -296,12 +294,20 @@ namespace QualaRix
             }
 
 
-            // question_ids.Count() throws if the list is missing. The exception escapes this
-            // handler and the message is never acked.
+            // 没有AP标识或没有题目的消息不属于任何工作站，默认消费掉
+            if (string.IsNullOrWhiteSpace(info.apmac) || info.question_ids == null || info.question_ids.Count == 0)
+            {
+                model.BasicAck(e.DeliveryTag, false);
+                LogHelpter.AddLog($"题目数据，没有AP标识或题目，默认消费掉，MQ已确认ack", "RabbitMQ", MQ_problem);
+                return;
+            }
             if (!string.IsNullOrWhiteSpace(winQualaRix.deviceId) && !string.IsNullOrWhiteSpace(info.apmac) && info.question_ids.Count() != 0 && !string.IsNullOrWhiteSpace(info.apmac))
             {
                 if (info.apmac.Equals(winQualaRix.deviceId))
                 {
+                    // The shared question state is replaced only by a set this station takes.
+                    problemView = info;
+                    problemList?.Clear();
                     problemList = info.question_ids;
 
                     new ProblemJsonFile().SaveLocalFileProblem(message);
@@ -311,8 +317,8 @@ namespace QualaRix
 
                     List<string> haveMacList = MacHandle.GetHaveMacList();
 
-                    // Without any paired pad, the message falls through to the reject and nack
-                    // paths below and is redelivered.
+                    // Acked with or without paired pads: the set is saved, and a later lesson of
+                    // the same id shows it on the pads it binds.
                     if (haveMacList != null && haveMacList.Count != 0)
                     {
                         foreach (var item in haveMacList)
@@ -320,15 +326,14 @@ namespace QualaRix
                             MemoryCache.Default.Set(item + "qkz", askInfo, DateTime.Now.AddHours(8), null);
                             LED_ShowMsgHandler.ShowMsgJianNew(item, askInfo.question_title);
                         }
-                        model.BasicAck(e.DeliveryTag, false);
-                        LogHelpter.AddLog($"题目数据，已确认", "RabbitMQ", MQ_problem);
-                        return;
                     }
+                    model.BasicAck(e.DeliveryTag, false);
+                    LogHelpter.AddLog($"题目数据，已确认", "RabbitMQ", MQ_problem);
+                    return;
 
                 }
             }
-            // apmac being null throws here.
-            if (problemView != null && !problemView.apmac.Equals(winQualaRix.deviceId))
+            if (info != null && !info.apmac.Equals(winQualaRix.deviceId))
             {
                 model.BasicReject(e.DeliveryTag, true);
                 LogHelpter.AddLog($"题目数据，AP标识不一致,MQ拒绝消息，重新排队", "RabbitMQ", MQ_problem);
@@ -336,15 +341,14 @@ namespace QualaRix
             }
             if (!string.IsNullOrWhiteSpace(LessonId))
             {
-                if (!problemView.tecla_id.Equals(LessonId))
+                if (!info.tecla_id.Equals(LessonId))
                 {
                     model.BasicReject(e.DeliveryTag, true);
                     LogHelpter.AddLog($"题目数据，课不一致,MQ拒绝消息，重新排队", "RabbitMQ", MQ_problem);
                     return;
                 }
             }
-            // The message is requeued and redelivered, and will loop until pads are paired or the
-            // lesson changes.
+            // The message is requeued and redelivered while this station has no device id.
             model.BasicNack(e.DeliveryTag, false, true);
             LogHelpter.AddLog($"题目数据，MQ不确认，重新排队", "RabbitMQ", MQ_problem);
         }
@@ -377,6 +381,13 @@ namespace QualaRix
                 LogHelpter.AddLog($"课程，MQ消息json不对，默认消费掉，MQ已确认ack", "RabbitMQ", MQ_lessons);
                 return;
             }
+            // 没有AP标识的课程不属于任何工作站，默认消费掉
+            if (string.IsNullOrWhiteSpace(info.apmac))
+            {
+                channel.BasicAck(e.DeliveryTag, false);
+                LogHelpter.AddLog($"课程，没有AP标识，默认消费掉，MQ已确认ack", "RabbitMQ", MQ_lessons);
+                return;
+            }
             if (!string.IsNullOrWhiteSpace(info.apmac))
             {
                 if (!winQualaRix.deviceId.Equals(info.apmac))
@@ -404,20 +415,26 @@ namespace QualaRix
                 return;
             }
 
-            LessonInfo = info;
-            winQualaRix.InitDongle();
-            await GetMacList();
-            // When apmac is blank, the earlier check is skipped, Equals here returns false and the
-            // message is requeued. A null apmac throws instead.
-            if (LessonInfo.apmac.Equals(winQualaRix.deviceId))
+            await lessonLock.WaitAsync();
+            try
             {
-                channel.BasicAck(e.DeliveryTag, false);
-                LogHelpter.AddLog($"课程，MQ已确认ack", "RabbitMQ", MQ_lessons);
+                LessonInfo = info;
+                winQualaRix.InitDongle();
+                await GetMacList();
+                if (LessonInfo.apmac.Equals(winQualaRix.deviceId))
+                {
+                    channel.BasicAck(e.DeliveryTag, false);
+                    LogHelpter.AddLog($"课程，MQ已确认ack", "RabbitMQ", MQ_lessons);
+                }
+                else
+                {
+                    channel.BasicReject(e.DeliveryTag, true);
+                    LogHelpter.AddLog($"课程，MQ拒绝消息，AP标识不一致", "RabbitMQ", MQ_lessons);
+                }
             }
-            else
+            finally
             {
-                channel.BasicReject(e.DeliveryTag, true);
-                LogHelpter.AddLog($"课程，MQ拒绝消息，AP标识不一致", "RabbitMQ", MQ_lessons);
+                lessonLock.Release();
             }
         }
 
@@ -518,9 +535,9 @@ namespace QualaRix
             var httpClientHandler = new HttpClientHandler();
 
             var url = MyConfigReaderOnline.GetConfigValue("url_get_current_class") + "?apmac=" + winQualaRix.deviceId;
-            HttpClient client = new HttpClient(httpClientHandler);
+            using HttpClient client = new HttpClient(httpClientHandler);
             // The response is only logged. It does not set LessonInfo or LessonId.
-            var content = await client.GetAsync(url);
+            using var content = await client.GetAsync(url);
             var post = await content.Content.ReadAsStringAsync();
             LogHelpter.AddLog($"正在上课数据" + post, "RabbitMQ", MQ_lessons);
             System.Threading.Thread.Sleep(100);

@@ -97,7 +97,7 @@ namespace QualaRix
 
                 HttpClientHandler handler = new HttpClientHandler();
 
-                HttpClient httpClient = new HttpClient(handler);
+                using HttpClient httpClient = new HttpClient(handler);
                 httpClient.Timeout = TimeSpan.FromSeconds(20);
                 // 异步下载配置内容
                 Task<string> downloadTask = httpClient.GetStringAsync(url);

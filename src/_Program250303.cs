@@ -33,7 +33,7 @@ namespace QualaRix
                     string url_config = MyConfigReader.GetConfigValue("url_config");
                     // The 20 s timeout bounds the blocking Wait below. A timeout is caught and
                     // reported as a config error.
-                    HttpClient httpClient = new HttpClient(new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(20) };
+                    using HttpClient httpClient = new HttpClient(new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(20) };
                     var s = httpClient.GetStringAsync(url_config);
                     s.Wait();
                     var content = s.Result;

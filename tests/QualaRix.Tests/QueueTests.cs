@@ -84,12 +84,20 @@ namespace QualaRix.Tests
         }
 
         [Fact]
-        public void MalformedJsonIsAcked()
+        public void MalformedOrUnaddressedMessagesAreAcked()
         {
-            foreach (var (queue, logLine) in new[] { ("mq_lessons", "课程，MQ消息json不对"), ("mq_problem", "题目，MQ消息json不对"), ("mq_remove_hand_pad", "移除手写板队列，MQ消息json不对") })
+            long end = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600;
+            foreach (var (queue, body, logLine) in new[]
+            {
+                ("mq_lessons", "{\"apmac\":", "课程，MQ消息json不对"),
+                ("mq_problem", "{\"apmac\":", "题目，MQ消息json不对"),
+                ("mq_remove_hand_pad", "{\"apmac\":", "移除手写板队列，MQ消息json不对"),
+                // 没有 apmac 的课不属于任何工作站
+                ("mq_lessons", $"{{\"tecla_id\":\"1001\",\"teaclaEndTime\":{end},\"token\":\"token-1001\"}}", "课程，没有AP标识"),
+            })
             {
                 int before = station.Log().Length;
-                station.Publish(queue, "{\"apmac\":");
+                station.Publish(queue, body);
                 Assert.True(Logged(before, logLine));
                 Assert.Equal(0u, station.Channel.MessageCount(queue));
             }
@@ -112,6 +120,34 @@ namespace QualaRix.Tests
             }
             Assert.Equal(new[] { "501", "502" }, RabbitMQ_Handle.problemList.Select(q => q.question_id));
             Assert.Equal(0u, station.Channel.MessageCount("mq_problem"));
+        }
+
+        [Fact]
+        public void ExpiredQuestionSetLeavesTheCurrentQuestions()
+        {
+            station.StartLesson();
+            int before = station.Log().Length;
+
+            station.Publish("mq_problem", station.ProblemJson(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60).Replace("g7", "g8"));
+
+            Assert.True(Logged(before, "课程已经过了结束时间，默认消费掉题目"));
+            Assert.Equal(new[] { "501", "502" }, RabbitMQ_Handle.problemList.Select(q => q.question_id));
+            Assert.Equal("g7", RabbitMQ_Handle.problemView.gro_id);
+        }
+
+        [Fact]
+        public void QuestionSetWithNoPadBoundIsSavedAndAcked()
+        {
+            station.StartLesson();
+            File.Delete(Path.Combine(Dir, "problem.json"));
+            MacHandle.WriteEmpty();
+            int before = station.Log().Length;
+
+            station.Publish("mq_problem", station.ProblemJson(DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600));
+
+            Assert.True(Logged(before, "题目数据，已确认"));
+            Assert.True(File.Exists(Path.Combine(Dir, "problem.json")));
+            Assert.DoesNotContain("重新排队", station.Log().Substring(before));
         }
 
         [Fact]
