@@ -309,11 +309,11 @@ namespace QualaRix
                     // An OK tag keeps state 1, and an error tag gives state 2 with a red label.
                     // Any other byte-8 value still reports state 1 and leaves the label colour as
                     // it was.
-                    if (buf[8] == QualaRix.FormQualaRix.CLIENT_CONNECT_OK_TAG)
+                    if (buf[8] == CLIENT_CONNECT_OK_TAG)
                     {
                         labels[serialNumber - 1].ForeColor = Color.Blue;
                     }
-                    else if (buf[8] == QualaRix.FormQualaRix.CLIENT_CONNECT_ERROR_TAG)
+                    else if (buf[8] == CLIENT_CONNECT_ERROR_TAG)
                     {
                         stateName = "掉线";
                         isOnline = 2;
@@ -330,7 +330,7 @@ namespace QualaRix
                     byte temp = buf[8];
 
                     mc.penDataFileName = $"{buf[4]:X2}-{buf[5]:X2}-{buf[6]:X2}-{buf[7]:X2}";
-                    if ((Pen)hashtablePen[mc.penDataFileName] == null) return;
+                    if (hashtablePen[mc.penDataFileName] == null) return;
                     PictureBox pictureBox = (PictureBox)hashtablePictureBox[mc.penDataFileName];
                     int indexLabelsArray = Convert.ToInt32(pictureBox.Name.Split('x')[1]) - 1;
 
@@ -347,7 +347,7 @@ namespace QualaRix
                         {
                             keyValuePairs[mc.penDataFileName].Add(KeyValue);
                         }
-                        var valueList = keyValuePairs[mc.penDataFileName].ToList().Distinct().ToList();
+                        var valueList = keyValuePairs[mc.penDataFileName].Distinct().ToList();
                         LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, " " + string.Join(",", valueList));
                     }
                     // This cache entry holds the board's current question. Keys 9 and 10 set it

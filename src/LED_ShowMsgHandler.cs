@@ -59,7 +59,7 @@ namespace QualaRix
 
                             // Pads the title to 10 UTF-8 bytes; e.g. "Q1" (2 bytes) gets 8 spaces.
                             // A title over 12 bytes is cut by GetStrByByteLength.
-                            int len = 10 - System.Text.Encoding.UTF8.GetBytes(msgHead).Length;
+                            int len = 10 - Encoding.UTF8.GetBytes(msgHead).Length;
                             if (len >= 0)
                             {
                                 StringBuilder stringBuilder = new StringBuilder();
@@ -71,7 +71,7 @@ namespace QualaRix
                                 msgHead += stringBuilder.ToString();
                             }
 
-                            if (System.Text.Encoding.UTF8.GetBytes(msgHead).Length > 12)
+                            if (Encoding.UTF8.GetBytes(msgHead).Length > 12)
                             {
                                 msgHead = GetStrByByteLength(12, msgHead);
                             }
@@ -179,7 +179,7 @@ namespace QualaRix
                     byte index = 2;
                     foreach (var item in msgList)
                     {
-                        var byte3 = System.Text.Encoding.GetEncoding("GB2312").GetBytes(item);
+                        var byte3 = Encoding.GetEncoding("GB2312").GetBytes(item);
                         LedMsgCheckTimeToShow(mac_bytes, byte3, 0, index);
                         index += 1;
                         // Only three body lines fit (rows 2–4); the rest is dropped.

@@ -358,7 +358,7 @@ namespace QualaRix
                 return;
             }
             // 如果课已经结束,默认消费掉
-            if (!problemView.tecla_id.Contains("x") && (long)problemView.teacla_end_time < DatetimeHandle.GetCurrentUnixStamp())
+            if (!problemView.tecla_id.Contains("x") && problemView.teacla_end_time < DatetimeHandle.GetCurrentUnixStamp())
             {
                 channel.BasicAck(e.DeliveryTag, false);
 
@@ -367,7 +367,7 @@ namespace QualaRix
             }
 
             // 如果课已经结束,默认消费掉
-            if (problemView.tecla_id.Contains("x") && (long)problemView.teacla_end_time < DatetimeHandle.GetCurrentUnixStamp())
+            if (problemView.tecla_id.Contains("x") && problemView.teacla_end_time < DatetimeHandle.GetCurrentUnixStamp())
             {
                 channel.BasicAck(e.DeliveryTag, false);
 
@@ -506,7 +506,7 @@ namespace QualaRix
 
 
             // 如果课已经结束,默认消费掉
-            if (!lessonView.tecla_id.Contains("x") && (long)lessonView.teaclaEndTime < DatetimeHandle.GetCurrentUnixStamp())
+            if (!lessonView.tecla_id.Contains("x") && lessonView.teaclaEndTime < DatetimeHandle.GetCurrentUnixStamp())
             {
                 channel.BasicAck(e.DeliveryTag, false);
 

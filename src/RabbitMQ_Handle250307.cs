@@ -280,13 +280,13 @@ namespace QualaRix
             // Expiry check: once teacla_end_time, a Unix time in seconds, is before now, the
             // message is acked and dropped. Ids with and without "x" are treated the same way
             // here.
-            if (!info.tecla_id.Contains("x") && (long)info.teacla_end_time < DatetimeHandle.GetCurrentUnixStamp())
+            if (!info.tecla_id.Contains("x") && info.teacla_end_time < DatetimeHandle.GetCurrentUnixStamp())
             {
                 model.BasicAck(e.DeliveryTag, false);
                 LogHelpter.AddLog($"课程已经过了结束时间，默认消费掉题目，MQ已确认ack", "RabbitMQ", MQ_problem);
                 return;
             }
-            if (info.tecla_id.Contains("x") && (long)info.teacla_end_time < DatetimeHandle.GetCurrentUnixStamp())
+            if (info.tecla_id.Contains("x") && info.teacla_end_time < DatetimeHandle.GetCurrentUnixStamp())
             {
                 model.BasicAck(e.DeliveryTag, false);
                 LogHelpter.AddLog($"题目已经过了结束时间，默认消费掉，MQ已确认ack", "RabbitMQ", MQ_problem);
@@ -408,7 +408,7 @@ namespace QualaRix
                 return;
             }
 
-            if (!info.tecla_id.Contains("x") && (long)info.teaclaEndTime < DatetimeHandle.GetCurrentUnixStamp())
+            if (!info.tecla_id.Contains("x") && info.teaclaEndTime < DatetimeHandle.GetCurrentUnixStamp())
             {
                 channel.BasicAck(e.DeliveryTag, false);
                 LogHelpter.AddLog($"课程已经过了结束时间，默认消费掉，MQ已确认ack", "RabbitMQ", MQ_lessons);

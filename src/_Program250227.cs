@@ -27,7 +27,7 @@ namespace QualaRix
             }
             if (!GetOnlineConfig())
             {
-                MessageBox.Show("没有获取到配置文件，程序退出" + "", @"提示");
+                MessageBox.Show("没有获取到配置文件，程序退出", @"提示");
                 return;
             }
 
