@@ -326,16 +326,15 @@ namespace QualaRix
                 }
                 else if (buf[2] != OFFLINE_PENDATA_TAG && (anKeyHeadArr.SequenceEqual(buf.Take(anKeyHeadArr.Length).ToArray()) || anKeyHeadArr2.SequenceEqual(buf.Take(anKeyHeadArr.Length).ToArray())))
                 {
-                    MyClass mc = new MyClass();
                     byte temp = buf[8];
 
-                    mc.penDataFileName = $"{buf[4]:X2}-{buf[5]:X2}-{buf[6]:X2}-{buf[7]:X2}";
-                    if (hashtablePen[mc.penDataFileName] == null) return;
-                    PictureBox pictureBox = (PictureBox)hashtablePictureBox[mc.penDataFileName];
+                    string mac = $"{buf[4]:X2}-{buf[5]:X2}-{buf[6]:X2}-{buf[7]:X2}";
+                    if (hashtablePen[mac] == null) return;
+                    PictureBox pictureBox = (PictureBox)hashtablePictureBox[mac];
                     int indexLabelsArray = Convert.ToInt32(pictureBox.Name.Split('x')[1]) - 1;
 
                     labels[indexLabelsArray].ForeColor = Color.Blue;
-                    BindClassToAP.SetBanziStatAsync(mc.penDataFileName, 1, RabbitMQ_Handle.LessonInfo.token);
+                    BindClassToAP.SetBanziStatAsync(mac, 1, RabbitMQ_Handle.LessonInfo.token);
                     // An unmapped key code throws here. The frame is then only logged, after the
                     // board was already marked online.
                     string KeyValue = KeyCodeDict[temp];
@@ -343,16 +342,16 @@ namespace QualaRix
                     // ones. For example, pressing B, A, B shows " B,A".
                     if ("A,B,C,D,E,F".Split(',').Contains(KeyValue))
                     {
-                        if (!keyValuePairs.TryAdd(mc.penDataFileName, new List<string>() { KeyValue }))
+                        if (!keyValuePairs.TryAdd(mac, new List<string>() { KeyValue }))
                         {
-                            keyValuePairs[mc.penDataFileName].Add(KeyValue);
+                            keyValuePairs[mac].Add(KeyValue);
                         }
-                        var valueList = keyValuePairs[mc.penDataFileName].Distinct().ToList();
-                        LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, " " + string.Join(",", valueList));
+                        var valueList = keyValuePairs[mac].Distinct().ToList();
+                        LED_ShowMsgHandler.ShowMsgJianNew(mac, " " + string.Join(",", valueList));
                     }
                     // This cache entry holds the board's current question. Keys 9 and 10 set it
                     // for 8 hours.
-                    string cacheKey = mc.penDataFileName + "qkz";
+                    string cacheKey = mac + "qkz";
                     if (MemoryCache.Default.Contains(cacheKey))
                     {
                         ask = (AskInfo)MemoryCache.Default.Get(cacheKey);
@@ -374,16 +373,16 @@ namespace QualaRix
                             Result<ImgView> imgResult = null;
                             // Saving also clears the canvas. The next answer therefore starts
                             // blank even if the upload or the submit fails afterwards.
-                            string savePath = GraphicHandle.BijiSaveImgJpg(graphics[indexLabelsArray], pictureBox, mc.penDataFileName);
+                            string savePath = GraphicHandle.BijiSaveImgJpg(graphics[indexLabelsArray], pictureBox, mac);
                             if (!String.IsNullOrWhiteSpace(savePath))
                             {
                                 imgResult = await AnswerQuestion.UploadImgHandwritingAsync(savePath);
                             }
 
                             string keypad = string.Empty;
-                            if (keyValuePairs.ContainsKey(mc.penDataFileName) && keyValuePairs[mc.penDataFileName].Count > 0)
+                            if (keyValuePairs.ContainsKey(mac) && keyValuePairs[mac].Count > 0)
                             {
-                                keypad = string.Join(",", keyValuePairs[mc.penDataFileName].Distinct());
+                                keypad = string.Join(",", keyValuePairs[mac].Distinct());
                             }
 
                             // Nothing is sent when there are no letters and no uploaded image
@@ -393,7 +392,7 @@ namespace QualaRix
                                 return;
                             }
 
-                            var userInfo = RabbitMQ_Handle.userInfoViews.FirstOrDefault(d => d.banziMac == mc.penDataFileName);
+                            var userInfo = RabbitMQ_Handle.userInfoViews.FirstOrDefault(d => d.banziMac == mac);
 
                             // Without a current problem view the submit is skipped silently. The
                             // letters are kept, but the canvas is already cleared.
@@ -401,20 +400,20 @@ namespace QualaRix
                             {
                                 if (userInfo == null)
                                 {
-                                    LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, $"userMac=null,用户没数据");
+                                    LED_ShowMsgHandler.ShowMsgJianNew(mac, $"userMac=null,用户没数据");
                                     return;
                                 }
                                 // The end-time check applies only to lesson ids without an "x". It
                                 // compares teaclaEndTime with the current Unix timestamp.
                                 if (RabbitMQ_Handle.LessonId.Contains("x") == false && RabbitMQ_Handle.LessonInfo.teaclaEndTime < DatetimeHandle.GetCurrentUnixStamp())
                                 {
-                                    LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, $"已过课程结束时间");
+                                    LED_ShowMsgHandler.ShowMsgJianNew(mac, $"已过课程结束时间");
                                     return;
                                 }
 
                                 AnswerInfo answerInfo = new AnswerInfo();
                                 answerInfo.Token = RabbitMQ_Handle.LessonInfo.token;
-                                answerInfo.mac = mc.penDataFileName;
+                                answerInfo.mac = mac;
                                 answerInfo.keypad = keypad;
                                 answerInfo.imgUrl = imgResult?.data?.address;
                                 answerInfo.tecla_id = RabbitMQ_Handle.LessonId;
@@ -425,12 +424,12 @@ namespace QualaRix
                                 answerInfo.AskContent = ask.question_title;
 
                                 var result = await AnswerQuestion.SubmitAnswer2Async(answerInfo);
-                                LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, result.msg + " " + keypad);
+                                LED_ShowMsgHandler.ShowMsgJianNew(mac, result.msg + " " + keypad);
                                 // Letters are cleared only after a submit returns. If
                                 // SubmitAnswer2Async throws, they remain for the next submit.
-                                if (keyValuePairs.ContainsKey(mc.penDataFileName))
+                                if (keyValuePairs.ContainsKey(mac))
                                 {
-                                    List<string> list = keyValuePairs[mc.penDataFileName];
+                                    List<string> list = keyValuePairs[mac];
                                     list?.Clear();
                                 }
                             }
@@ -442,10 +441,10 @@ namespace QualaRix
                             {
                                 graphics[indexLabelsArray].Clear(Color.White);
                             }
-                            LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, "已清空画板");
-                            if (keyValuePairs.ContainsKey(mc.penDataFileName))
+                            LED_ShowMsgHandler.ShowMsgJianNew(mac, "已清空画板");
+                            if (keyValuePairs.ContainsKey(mac))
                             {
-                                keyValuePairs[mc.penDataFileName].Clear();
+                                keyValuePairs[mac].Clear();
                             }
                             break;
                         case 3:
@@ -464,11 +463,7 @@ namespace QualaRix
                             if (RabbitMQ_Handle.problemList != null)
                             {
                                 int idxNow = RabbitMQ_Handle.problemList.IndexOf(ask);
-                                if (idxNow == RabbitMQ_Handle.problemList.Count - 1)
-                                {
-                                    ask = ask;
-                                }
-                                else if (idxNow < RabbitMQ_Handle.problemList.Count - 1)
+                                if (idxNow < RabbitMQ_Handle.problemList.Count - 1)
                                 {
                                     ask = RabbitMQ_Handle.problemList[idxNow + 1];
                                 }
@@ -478,7 +473,7 @@ namespace QualaRix
 
                                 if (RabbitMQ_Handle.problemList != null && RabbitMQ_Handle.problemList.Count > 1)
                                 {
-                                    LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, "已切换题");
+                                    LED_ShowMsgHandler.ShowMsgJianNew(mac, "已切换题");
                                 }
                             }
                             break;
@@ -488,11 +483,7 @@ namespace QualaRix
                                 // At the first question, or when the cached one is not found, the
                                 // question is re-cached unchanged.
                                 int idxNow = RabbitMQ_Handle.problemList.IndexOf(ask);
-                                if (idxNow == 0)
-                                {
-                                    ask = ask;
-                                }
-                                else if (idxNow > 0)
+                                if (idxNow > 0)
                                 {
                                     ask = RabbitMQ_Handle.problemList[idxNow - 1];
                                 }
@@ -500,7 +491,7 @@ namespace QualaRix
 
                                 if (RabbitMQ_Handle.problemList != null && RabbitMQ_Handle.problemList.Count > 1)
                                 {
-                                    LED_ShowMsgHandler.ShowMsgJianNew(mc.penDataFileName, "已切换题");
+                                    LED_ShowMsgHandler.ShowMsgJianNew(mac, "已切换题");
                                 }
                             }
                             break;

@@ -101,7 +101,6 @@ namespace QualaRix
                         {
                             char[] msgContent_chars = msgContent.ToArray();
                             int contentCurrentByteLenght = 0;
-                            int i = 0;
                             bool nextLine = false;
                             StringBuilder msgSubstringBuilder = new StringBuilder();
                             foreach (var word in msgContent_chars)
@@ -110,7 +109,6 @@ namespace QualaRix
                                 if (System.Text.RegularExpressions.Regex.IsMatch(word.ToString(), "[一-龥]") || specialChars.Contains(word))
                                 {
                                     contentCurrentByteLenght += 2;
-                                    i += 1;
                                     if (contentCurrentByteLenght <= 16)
                                     {
                                         msgSubstringBuilder.Append(word);

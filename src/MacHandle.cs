@@ -116,10 +116,8 @@ namespace QualaRix
         /// <returns></returns>
         public static List<string> GetHaveMacList()
         {
-            // This array is replaced by the out value.
-            byte[] defaultClientArrayTemp = new byte[20 * 4];
             //------------ 从文件中获取mac地址
-            string[] myMac = GetMacAddress(out defaultClientArrayTemp);
+            string[] myMac = GetMacAddress(out _);
             if (myMac == null || myMac.Length == 0) return null;
             List<string> myMacList = myMac.ToList();
             // Drops the zero rows left by unused table slots.

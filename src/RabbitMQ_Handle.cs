@@ -400,7 +400,6 @@ namespace QualaRix
         
                 var vv = problemView.question_ids.FirstOrDefault();
 
-                var byaoshi = "qkz";
                 var values = MacHandle.GetHaveMacList();
                 if (values != null && values.Count > 0)
                 {
@@ -408,7 +407,7 @@ namespace QualaRix
                     {
                         // The key is MAC + "qkz"; LED_ShowMsgHandler reads the same key to get the
                         // header title, and the entry lives 8 hours.
-                        MemoryCache.Default.Set(item + byaoshi, vv, DateTime.Now.AddHours(8));
+                        MemoryCache.Default.Set(item + "qkz", vv, DateTime.Now.AddHours(8));
                         LED_ShowMsgHandler.ShowMsgJianNew(item, vv.question_title);
                     }
                 }
@@ -619,10 +618,9 @@ namespace QualaRix
                     if (RabbitMQ_Handle.problemList != null && problemList.Count > 0 && listStu != null)
                     {
                         var vv = RabbitMQ_Handle.problemList.FirstOrDefault();
-                        var byaoshi = "qkz";
                         foreach (var item in listStu)
                         {
-                            var key = item.stboa_mac + byaoshi;
+                            var key = item.stboa_mac + "qkz";
                             MemoryCache.Default.Set(key, vv, DateTime.Now.AddHours(8));
                             // A rebind for the same lesson shows "更新" while the header still comes
                             // from the cached first question.

@@ -232,13 +232,13 @@ namespace QualaRix
                 }
 
                 // Once the last pad is removed, the stored list is emptied and the client array is
-                // reset from this machine's MAC address.
+                // reset from the emptied list.
                 if (haveMacList == null || haveMacList.Count == 0)
                 {
                     MacHandle.WriteEmpty();
-                    byte[] b = new byte[6];
-                    MacHandle.GetMacAddress(out b);
-                    FormQualaRix.SetClientArray(b);
+                    byte[] macAddress;
+                    MacHandle.GetMacAddress(out macAddress);
+                    FormQualaRix.SetClientArray(macAddress);
                 }
 
                 if (info.apmac.Equals(winQualaRix.deviceId))
