@@ -326,7 +326,7 @@ namespace QualaRix
                 }
                 else if (buf[2] != OFFLINE_PENDATA_TAG && (anKeyHeadArr.SequenceEqual(buf.Take(anKeyHeadArr.Length).ToArray()) || anKeyHeadArr2.SequenceEqual(buf.Take(anKeyHeadArr.Length).ToArray())))
                 {
-                    byte temp = buf[8];
+                    byte keyCode = buf[8];
 
                     string mac = $"{buf[4]:X2}-{buf[5]:X2}-{buf[6]:X2}-{buf[7]:X2}";
                     if (hashtablePen[mac] == null) return;
@@ -337,7 +337,7 @@ namespace QualaRix
                     BindClassToAP.SetBanziStatAsync(mac, 1, RabbitMQ_Handle.LessonInfo.token);
                     // An unmapped key code throws here. The frame is then only logged, after the
                     // board was already marked online.
-                    string KeyValue = KeyCodeDict[temp];
+                    string KeyValue = KeyCodeDict[keyCode];
                     // Letters A to F are collected per board, and the display shows the distinct
                     // ones. For example, pressing B, A, B shows " B,A".
                     if ("A,B,C,D,E,F".Split(',').Contains(KeyValue))
@@ -367,7 +367,7 @@ namespace QualaRix
 
                     // Key 1 submits, 2 clears, 9 selects the next question and 10 the previous
                     // one. Other codes only mark the board online and collect letters.
-                    switch (temp)
+                    switch (keyCode)
                     {
                         case 1:
                             Result<ImgView> imgResult = null;

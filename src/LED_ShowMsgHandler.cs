@@ -177,8 +177,8 @@ namespace QualaRix
                     byte index = 2;
                     foreach (var item in msgList)
                     {
-                        var byte3 = Encoding.GetEncoding("GB2312").GetBytes(item);
-                        LedMsgCheckTimeToShow(mac_bytes, byte3, 0, index);
+                        var lineBytes = Encoding.GetEncoding("GB2312").GetBytes(item);
+                        LedMsgCheckTimeToShow(mac_bytes, lineBytes, 0, index);
                         index += 1;
                         // Only three body lines fit (rows 2–4); the rest is dropped.
                         if (index >= 5)
@@ -226,10 +226,10 @@ namespace QualaRix
             StringBuilder title = new StringBuilder();
             foreach (var word in text.ToCharArray())
             {
-                var regex = System.Text.RegularExpressions.Regex.IsMatch(word.ToString(), "[一-龥]");
+                var isChinese = System.Text.RegularExpressions.Regex.IsMatch(word.ToString(), "[一-龥]");
                 string specialChars = "【】！~（）《》？，。“”；、：";
 
-                if (regex || specialChars.Contains(word))
+                if (isChinese || specialChars.Contains(word))
                 {
                     byteNum += 2;
                 }

@@ -60,12 +60,12 @@ namespace QualaRix
 
             TaskScheduler.UnobservedTaskException += (o, exceptionEventArgs) =>
             {
-                RecordExceptinoLog("1异常，" + exceptionEventArgs.Exception.ToString(), "UnobservedTaskException");
+                RecordExceptionLog("1异常，" + exceptionEventArgs.Exception.ToString(), "UnobservedTaskException");
                 exceptionEventArgs.SetObserved();
             };
             Application.ThreadException += (o, threadExceptionEventArgs) =>
             {
-                RecordExceptinoLog("UI线程，" + threadExceptionEventArgs.Exception.ToString(), "ThreadException");
+                RecordExceptionLog("UI线程，" + threadExceptionEventArgs.Exception.ToString(), "ThreadException");
             };
             StartShutdownServer();
             Application.Run(new FormQualaRix());
@@ -149,7 +149,7 @@ namespace QualaRix
             return false;
         }
 
-        public static void RecordExceptinoLog(string msg, string exceptionType)
+        public static void RecordExceptionLog(string msg, string exceptionType)
         {
             LogHelpter.AddLog($@"错误，{msg} ", exceptionType: exceptionType);
             MessageBox.Show("错误，" + msg + " ", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);

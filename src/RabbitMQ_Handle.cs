@@ -398,7 +398,7 @@ namespace QualaRix
                 fileHandle.SaveLocalFileProblem(message);
 
         
-                var vv = problemView.question_ids.FirstOrDefault();
+                var askInfo = problemView.question_ids.FirstOrDefault();
 
                 var values = MacHandle.GetHaveMacList();
                 if (values != null && values.Count > 0)
@@ -407,8 +407,8 @@ namespace QualaRix
                     {
                         // The key is MAC + "qkz"; LED_ShowMsgHandler reads the same key to get the
                         // header title, and the entry lives 8 hours.
-                        MemoryCache.Default.Set(item + "qkz", vv, DateTime.Now.AddHours(8));
-                        LED_ShowMsgHandler.ShowMsgJianNew(item, vv.question_title);
+                        MemoryCache.Default.Set(item + "qkz", askInfo, DateTime.Now.AddHours(8));
+                        LED_ShowMsgHandler.ShowMsgJianNew(item, askInfo.question_title);
                     }
                 }
 
@@ -617,11 +617,11 @@ namespace QualaRix
                 {
                     if (RabbitMQ_Handle.problemList != null && problemList.Count > 0 && listStu != null)
                     {
-                        var vv = RabbitMQ_Handle.problemList.FirstOrDefault();
+                        var askInfo = RabbitMQ_Handle.problemList.FirstOrDefault();
                         foreach (var item in listStu)
                         {
                             var key = item.stboa_mac + "qkz";
-                            MemoryCache.Default.Set(key, vv, DateTime.Now.AddHours(8));
+                            MemoryCache.Default.Set(key, askInfo, DateTime.Now.AddHours(8));
                             // A rebind for the same lesson shows "更新" while the header still comes
                             // from the cached first question.
                             LED_ShowMsgHandler.ShowMsgJianNew(item.stboa_mac, "更新");

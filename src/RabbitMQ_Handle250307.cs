@@ -461,13 +461,13 @@ namespace QualaRix
             // LessonId is set before the pad list is fetched, so it stays set even when the fetch
             // returns nothing.
             LessonId = LessonInfo.tecla_id;
-            var list2 = await BindClassToAP.GetBluetoothBanMAC2(LessonInfo.token);
-            if (list2 == null || list2.Count == 0)
+            var listStu = await BindClassToAP.GetBluetoothBanMAC2(LessonInfo.token);
+            if (listStu == null || listStu.Count == 0)
             {
                 LogHelpter.AddLog($"手写板列表为空，请配置手写板", null, "RabbitMQ_Handle.GetMacList");
                 return;
             }
-            var arrMac = list2.Select(g => g.stboa_mac).ToArray();
+            var arrMac = listStu.Select(g => g.stboa_mac).ToArray();
             if (arrMac == null || arrMac.Length == 0)
             {
                 return;
@@ -491,11 +491,11 @@ namespace QualaRix
                 problemView = new ProblemJsonFile().GetLocalFileProblem();
                 problemList = problemView?.question_ids;
                 //有本地文件题目，更新手写板题目
-                if (problemView != null && problemList != null && problemList.Count > 0 && list2 != null)
+                if (problemView != null && problemList != null && problemList.Count > 0 && listStu != null)
                 {
                     var askInfo = problemList.FirstOrDefault();
 
-                    foreach (var item in list2)
+                    foreach (var item in listStu)
                     {
                         MemoryCache.Default.Set(item.stboa_mac + "qkz", askInfo, DateTime.Now.AddHours(8), null);
                         LED_ShowMsgHandler.ShowMsgJianNew(item.stboa_mac, "更新");
@@ -506,7 +506,7 @@ namespace QualaRix
             new LessonFileHandle().SaveLocalFileLesson(str);
             // Replaced only when the MAC list is non-empty. The early returns above leave the
             // previous list in place.
-            userInfoViews = list2;
+            userInfoViews = listStu;
         }
 
 
@@ -575,9 +575,9 @@ namespace QualaRix
                                 {
                                     winQualaRix.Close(); // 关闭主窗体
                                 }
-                                catch (Exception eqq)
+                                catch (Exception ex)
                                 {
-                                    LogHelpter.AddLog("Shutdown_Received内层错误：" + eqq.Message, null, "rabbitMQ");
+                                    LogHelpter.AddLog("Shutdown_Received内层错误：" + ex.Message, null, "rabbitMQ");
                                 }
                             }
                         }));
@@ -590,9 +590,9 @@ namespace QualaRix
                             {
                                 winQualaRix.Close(); // 关闭主窗体
                             }
-                            catch (Exception eqq)
+                            catch (Exception ex)
                             {
-                                LogHelpter.AddLog("Shutdown_Received内层错误：" + eqq.Message, null, "rabbitMQ");
+                                LogHelpter.AddLog("Shutdown_Received内层错误：" + ex.Message, null, "rabbitMQ");
                             }
                         }
                     }

@@ -61,19 +61,19 @@ namespace QualaRix
             //这里根据情况自行选择对应的异常处理功能而不必全加上
             TaskScheduler.UnobservedTaskException += (o, exceptionEventArgs) =>
             {
-                RecordExceptinoLog("1异常，" + exceptionEventArgs.Exception.ToString(), "UnobservedTaskException");
+                RecordExceptionLog("1异常，" + exceptionEventArgs.Exception.ToString(), "UnobservedTaskException");
                 exceptionEventArgs.SetObserved();
             };
             Application.ThreadException += (o, threadExceptionEventArgs) =>
             {
-                RecordExceptinoLog("UI线程，" + threadExceptionEventArgs.Exception.ToString(), "ThreadException");
+                RecordExceptionLog("UI线程，" + threadExceptionEventArgs.Exception.ToString(), "ThreadException");
             };
             Application.Run(new FormQualaRix());
         }
 
 
 
-        public static void RecordExceptinoLog(string msg, string exceptionType)
+        public static void RecordExceptionLog(string msg, string exceptionType)
         {
             LogHelpter.AddLog($@"错误，{msg} ", exceptionType: exceptionType);
             MessageBox.Show("错误，" + msg + " ", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);

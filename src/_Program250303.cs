@@ -34,9 +34,9 @@ namespace QualaRix
                     // The 20 s timeout bounds the blocking Wait below. A timeout is caught and
                     // reported as a config error.
                     using HttpClient httpClient = new HttpClient(new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(20) };
-                    var s = httpClient.GetStringAsync(url_config);
-                    s.Wait();
-                    var content = s.Result;
+                    var downloadTask = httpClient.GetStringAsync(url_config);
+                    downloadTask.Wait();
+                    var content = downloadTask.Result;
                     File.WriteAllText(path, content);
                     return true;
                 }
@@ -120,19 +120,19 @@ namespace QualaRix
 
             TaskScheduler.UnobservedTaskException += new EventHandler<UnobservedTaskExceptionEventArgs>((o, exceptionEventArgs) =>
             {
-                RecordExceptinoLog("1异常，" + exceptionEventArgs.Exception.ToString(), "UnobservedTaskException");
+                RecordExceptionLog("1异常，" + exceptionEventArgs.Exception.ToString(), "UnobservedTaskException");
                 // Marking the exception observed keeps it from ending the process, and the error
                 // is still shown to the user.
                 exceptionEventArgs.SetObserved();
             });
             Application.ThreadException += new System.Threading.ThreadExceptionEventHandler((o, threadExceptionEventArgs) =>
             {
-                RecordExceptinoLog("UI线程，" + threadExceptionEventArgs.Exception.ToString(), "ThreadException");
+                RecordExceptionLog("UI线程，" + threadExceptionEventArgs.Exception.ToString(), "ThreadException");
             });
             FormQualaRix form = new FormQualaRix();
             Application.Run(form);
         }
-        public static void RecordExceptinoLog(string msg, string exceptionType)
+        public static void RecordExceptionLog(string msg, string exceptionType)
         {
             LogHelpter.AddLog("错误，" + msg + " ", null, exceptionType);
             MessageBox.Show("错误，" + msg + " ", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
