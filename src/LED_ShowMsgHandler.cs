@@ -100,7 +100,7 @@ namespace QualaRix
                         else
                         {
                             char[] msgContent_chars = msgContent.ToArray();
-                            int contentCurrentByteLenght = 0;
+                            int contentCurrentByteLength = 0;
                             bool nextLine = false;
                             StringBuilder msgSubstringBuilder = new StringBuilder();
                             foreach (var word in msgContent_chars)
@@ -108,8 +108,8 @@ namespace QualaRix
                                 string specialChars = "【】！~（）《》？，。“”；、：";
                                 if (System.Text.RegularExpressions.Regex.IsMatch(word.ToString(), "[一-龥]") || specialChars.Contains(word))
                                 {
-                                    contentCurrentByteLenght += 2;
-                                    if (contentCurrentByteLenght <= 16)
+                                    contentCurrentByteLength += 2;
+                                    if (contentCurrentByteLength <= 16)
                                     {
                                         msgSubstringBuilder.Append(word);
                                         msgContent = msgContent.Remove(0, 1);
@@ -118,7 +118,7 @@ namespace QualaRix
                                     // A 2-byte character can push the count from 15 to 17; the
                                     // line is closed there and the character that did not fit is
                                     // left for the next line.
-                                    if (contentCurrentByteLenght >= 15 && contentCurrentByteLenght <= 17)
+                                    if (contentCurrentByteLength >= 15 && contentCurrentByteLength <= 17)
                                     {
                                         msgList.Add(msgSubstringBuilder.ToString());
                                         msgSubstringBuilder.Clear();
@@ -138,16 +138,16 @@ namespace QualaRix
                                         continue;
                                     }
                                 }
-                                contentCurrentByteLenght += 1;
+                                contentCurrentByteLength += 1;
 
-                                if (contentCurrentByteLenght <= 16)
+                                if (contentCurrentByteLength <= 16)
                                 {
                                     msgSubstringBuilder.Append(word);
                                     // 移除已取的字符（按字符数，而非字节数）
                                     msgContent = msgContent.Remove(0, 1); // 移除前1个字符（GB编码单文字=2字节）
 
                                 }
-                                if (contentCurrentByteLenght == 16)
+                                if (contentCurrentByteLength == 16)
                                 {
                                     msgList.Add(msgSubstringBuilder.ToString());
                                     msgSubstringBuilder.Clear();

@@ -36,7 +36,7 @@ namespace QualaRix
                 arrayMacList = null;
                 return null;
             }
-            byte[] clientArrayTemp = TwoDimensionToOnedDimension(defaultClientArray);
+            byte[] clientArrayTemp = TwoDimensionToOneDimension(defaultClientArray);
 
             // Always 60 strings, since the table has 60 rows. Unused rows give "00-00-00-00".
             string[] strArrayClientMac = new string[clientArrayTemp.Length / 4];
@@ -96,7 +96,7 @@ namespace QualaRix
 * @param defaultClientArray 二维数组
 * @return byte[]
 */
-        public static byte[] TwoDimensionToOnedDimension(byte[,] defaultClientArray)
+        public static byte[] TwoDimensionToOneDimension(byte[,] defaultClientArray)
         {
             //二维数组转一维数组
             if (defaultClientArray == null) return null;

@@ -301,7 +301,7 @@ namespace QualaRix
                 LogHelpter.AddLog($"题目数据，没有AP标识或题目，默认消费掉，MQ已确认ack", "RabbitMQ", MQ_problem);
                 return;
             }
-            if (!string.IsNullOrWhiteSpace(winQualaRix.deviceId) && !string.IsNullOrWhiteSpace(info.apmac) && info.question_ids.Count() != 0 && !string.IsNullOrWhiteSpace(info.apmac))
+            if (!string.IsNullOrWhiteSpace(winQualaRix.deviceId) && !string.IsNullOrWhiteSpace(info.apmac) && info.question_ids.Count != 0 && !string.IsNullOrWhiteSpace(info.apmac))
             {
                 if (info.apmac.Equals(winQualaRix.deviceId))
                 {
